@@ -1,5 +1,4 @@
 using System;
-using MoreCustomisations.Cars;
 using UI.UnlockableContentGrid;
 using UnityEngine;
 

@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using BepInEx.Unity.Mono;
 using Cars;
 using HarmonyLib;
-using MoreCustomisations.Cars;
 using UI.UnlockableContentGrid;
 using UnityEngine;
 
@@ -29,13 +28,13 @@ public class Plugin : BaseUnityPlugin
         Sounds.Load();
 
         // Touching Loaded forces car data to initialise before the car tab is created.
-        _ = Cars.Cars.Loaded;
-        _harmony.PatchAll(typeof(HornPlayback));
+        _ = Cars.Loaded;
+        _harmony.CreateClassProcessor(typeof(HornPlayback)).Patch();
         // Tabs are registered before the menu patch goes in, so the patch sees both.
         CustomTab.All.Add(HornTab.Create());
         CustomTab.All.Add(CarPatches.CreateTab());
-        _harmony.PatchAll(typeof(CustomTab)); // injects the tabs into the customisation menu
-        _harmony.PatchAll(typeof(CarPatches));
+        _harmony.CreateClassProcessor(typeof(CustomTab)).Patch(); // injects the tabs into the customisation menu
+        _harmony.CreateClassProcessor(typeof(CarPatches)).Patch();
 
         Log.LogInfo($"{MyPluginInfo.PLUGIN_NAME} loaded.");
     }
@@ -43,6 +42,6 @@ public class Plugin : BaseUnityPlugin
     private void Update()
     {
         HornChoices.Tick();
-        Cars.Cars.Choices.Tick();
+        Cars.Choices.Tick();
     }
 }
