@@ -20,7 +20,7 @@ internal static class World
     public static readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "mc-tests-" + Environment.ProcessId, "syteza.morecustomisations.cfg");
     private static readonly StringWriter Output = new();
     private static int _read;
-    public static readonly Example.Game Game;
+    public static readonly Example.Game Host;
     public static readonly string StartOutput;
     public static readonly int Port;
 
@@ -42,10 +42,10 @@ internal static class World
         File.WriteAllBytes(Path.Combine(cars, "Truck.png"), Png);
 
         Console.SetOut(TextWriter.Synchronized(Output));
-        Game = new Example.Game();
+        Host = new Example.Game();
         BepInEx.Paths.ConfigPath = Path.GetDirectoryName(ConfigFile);
         Loader.Start(typeof(Plugin));
-        Port = Game.Connect(0, null, null);
+        Port = Host.Connect(0, null, null);
         StartOutput = Take();
     }
 
@@ -59,7 +59,7 @@ internal static class World
         }
     }
 
-    public static PlayerData Local => Game.Lobby.Player;
+    public static PlayerData Local => Host.Lobby.Player;
 
     // What was printed since the last call.
     public static string Take()
@@ -73,8 +73,15 @@ internal static class World
     public static string Run(params string[] commands)
     {
         Take();
-        foreach (var command in commands) Game.Run(command);
+        foreach (var command in commands) Host.Run(command);
         return Take();
+    }
+
+    // What `show` prints of the lobby car.
+    public static string LobbyCar()
+    {
+        var shown = Run("show");
+        return shown.Substring(0, shown.IndexOf("Race car of", StringComparison.Ordinal));
     }
 
     // Runs frames until the condition holds, for two seconds at most.
@@ -83,7 +90,7 @@ internal static class World
         for (var i = 0; i < 200 && !done(); i++)
         {
             Thread.Sleep(10);
-            Game.Frame();
+            Host.Frame();
         }
         Assert.True(done());
     }
