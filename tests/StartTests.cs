@@ -15,7 +15,7 @@ public class StartTests
         Assert.Contains("Volume = 1", File.ReadAllText(ConfigFile));
         Assert.Contains(MyPluginInfo.PLUGIN_GUID,
             Harmony.GetPatchInfo(typeof(Effects.CarEffects).GetMethod("Honk")).Owners);
-        Assert.Contains("Horn tab added", Run("menu"));
+        Assert.Equal(2, CustomTab.All.Count);
     }
 
     [Fact]

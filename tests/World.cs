@@ -77,12 +77,14 @@ internal static class World
         return Take();
     }
 
-    // What `show` prints of the lobby car.
-    public static string LobbyCar()
+    // What `show` prints of one car, such as "Race car of Racer 1".
+    public static string Shown(string car)
     {
-        var shown = Run("show");
-        return shown.Substring(0, shown.IndexOf("Race car of", StringComparison.Ordinal));
+        var lines = Run("show").Replace("\r", "").Split('\n');
+        return string.Join("\n", lines.SkipWhile(l => l != car + ":").Skip(1).TakeWhile(l => l.StartsWith("  ")));
     }
+
+    public static string LobbyCar() => Shown("Lobby car of Racer 1");
 
     // Runs frames until the condition holds, for two seconds at most.
     public static void Until(Func<bool> done)
