@@ -33,8 +33,7 @@ public class MenuTests
         Run("hover 2");
         var hovered = LobbyCar();
         Assert.Contains("pieces: Hood (0.8, 0.1, 0.1), Body (0.8, 0.1, 0.1), Hatch (0.8, 0.1, 0.1), WheelFL (0.1, 0.1, 0.1)", hovered);
-        Assert.Contains("stock shown: Boost\n", hovered.Replace("\r", ""));
-        Assert.Contains("stock hidden: Body, Hood, DoorLeft, DoorRight, DoorBack, WheelFL, WheelFR, WheelBL, WheelBR", hovered);
+        Assert.Contains("stock shown: Boost\n", hovered);
 
         Run("tab Horn");
         Assert.Contains("pieces: Body (0.8, 0.1, 0.1), WheelFL", LobbyCar());

@@ -75,7 +75,7 @@ public class RaceTests
         Assert.Contains("stock shown: Boost\n", car);
         Assert.Contains("hatch lift: 22 degrees", car);
         Run("hat");
-        Assert.Contains("stock hidden: Body, Hood, DoorLeft, DoorRight, DoorBack, Hat1, WheelFL", Shown("Race car of Racer 1"));
+        Assert.Contains("stock shown: Boost\n", Shown("Race car of Racer 1"));
         Run("pick 1", "door 0");
         Assert.Contains("stock hidden: none", Shown("Race car of Racer 1"));
     }

@@ -210,6 +210,7 @@ namespace Unity.Netcode
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
+            _inbox.Enqueue((from, Array.Empty<byte>(), null));
         }) { IsBackground = true }.Start();
 
         internal void Send(ulong to, Action<BinaryWriter> write)
@@ -217,10 +218,14 @@ namespace Unity.Netcode
             var m = new MemoryStream();
             write(new BinaryWriter(m));
             var w = IsServer ? _clients.GetValueOrDefault(to) : to == ServerClientId ? _server : null;
-            if (w == null) return;
-            w.Write((int)m.Length);
-            w.Write(m.ToArray());
-            w.Flush();
+            try
+            {
+                w?.Write((int)m.Length);
+                w?.Write(m.ToArray());
+                w?.Flush();
+            }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
         }
 
         private void SpawnPlayer(ulong owner)
@@ -257,6 +262,17 @@ namespace Unity.Netcode
                     Send(from, w => { w.Write((byte)Kind.Welcome); w.Write(from); });
                     foreach (var o in SpawnManager.SpawnedObjects.Values) SendSpawn(from, o.NetworkObjectId, o.OwnerClientId);
                     SpawnPlayer(from);
+                    continue;
+                }
+                if (bytes.Length == 0)
+                {
+                    // A machine left: the host forgets it and its racer.
+                    _clients.Remove(from);
+                    foreach (var o in SpawnManager.SpawnedObjects.Values.Where(o => IsServer && o.OwnerClientId == from).ToList())
+                    {
+                        SpawnManager.SpawnedObjects.Remove(o.NetworkObjectId);
+                        Destroy(o.gameObject);
+                    }
                     continue;
                 }
                 var r = new BinaryReader(new MemoryStream(bytes));
