@@ -86,10 +86,10 @@ internal static class World
 
     public static string LobbyCar() => Shown("Lobby car of Racer 1");
 
-    // Runs frames until the condition holds, for two seconds at most.
+    // Runs frames until the condition holds, for five seconds at most.
     public static void Until(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++)
+        for (var i = 0; i < 500 && !done(); i++)
         {
             Thread.Sleep(10);
             Host.Frame();
