@@ -80,7 +80,14 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            _manager.Send(clientId, w => { w.Write((byte)Kind.Named); w.Write(name); w.Write(messageStream.ToArray().Length); w.Write(messageStream.ToArray()); });
+            _manager.Send(clientId, w =>
+            {
+                var payload = messageStream.ToArray();
+                w.Write((byte)Kind.Named);
+                w.Write(name);
+                w.Write(payload.Length);
+                w.Write(payload);
+            });
 
         internal void Receive(ulong sender, string name, byte[] payload)
         {
@@ -218,11 +225,12 @@ namespace Unity.Netcode
             var m = new MemoryStream();
             write(new BinaryWriter(m));
             var w = IsServer ? _clients.GetValueOrDefault(to) : to == ServerClientId ? _server : null;
+            if (w == null) return;
             try
             {
-                w?.Write((int)m.Length);
-                w?.Write(m.ToArray());
-                w?.Flush();
+                w.Write((int)m.Length);
+                w.Write(m.ToArray());
+                w.Flush();
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
