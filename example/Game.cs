@@ -48,14 +48,20 @@ public sealed class Game
         Network.PlayerPrefab = Racer;
     }
 
-    // Plays alone as host, hosts on a port, or joins a host.
+    // Plays alone as host, hosts on a port, or joins a host and runs frames, for ten seconds at most,
+    // until this machine's racer has spawned and its lobby is there.
     public int Connect(int? hostPort, string joinAddress, int? joinPort)
     {
         var port = joinPort ?? 0;
         if (joinAddress != null)
         {
             Network.StartClient(joinAddress, joinPort.Value);
-            Console.WriteLine($"Joined {joinAddress}:{joinPort}.");
+            for (var i = 0; i < 500 && Lobby == null; i++)
+            {
+                Thread.Sleep(20);
+                Frame();
+            }
+            if (Lobby != null) Console.WriteLine($"Joined {joinAddress}:{joinPort}.");
         }
         else
         {
