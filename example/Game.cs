@@ -56,11 +56,7 @@ public sealed class Game
         if (joinAddress != null)
         {
             Network.StartClient(joinAddress, joinPort.Value);
-            for (var i = 0; i < 500 && Lobby == null; i++)
-            {
-                Thread.Sleep(20);
-                Frame();
-            }
+            Frames(500, () => Lobby != null);
             if (Lobby != null) Console.WriteLine($"Joined {joinAddress}:{joinPort}.");
         }
         else
@@ -89,6 +85,16 @@ public sealed class Game
                 Lobby = LobbyBox(racer);
                 Lobby.Enter(racer);
             }
+        }
+    }
+
+    // Runs frames 20 ms apart, at most count of them, until done.
+    private void Frames(int count, Func<bool> done)
+    {
+        for (var i = 0; i < count && !done(); i++)
+        {
+            Thread.Sleep(20);
+            Frame();
         }
     }
 
@@ -151,11 +157,7 @@ public sealed class Game
                 foreach (var racer in Racers) PrintCar("Race car of " + racer.name, RaceCar(racer).transform);
                 break;
             case "wait":
-                for (var i = 0; i < 25; i++)
-                {
-                    Thread.Sleep(20);
-                    Frame();
-                }
+                Frames(25, () => false);
                 break;
             default:
                 Console.WriteLine("Commands: menu, tab NAME, hover I, pick I, ready, unready, race, honk [racer], door DEGREES, hat, show, wait, quit.");

@@ -37,7 +37,7 @@ public static class Program
         {
             game.Connect(hostPort, joinAddress, joinPort);
         }
-        catch (SocketException) { }
+        catch (SocketException) when (joinAddress != null) { }
         if (game.Lobby == null)
         {
             Console.WriteLine($"No game answers at {joinAddress}:{joinPort}.");
