@@ -282,7 +282,7 @@ internal sealed class CarView : MonoBehaviour
         // Returns the transform the hatch's meshes go under.
         public static Transform Create(Transform door, CarPiece piece)
         {
-            var minY = float.MaxValue;
+            var maxY = float.MinValue;
             var maxZ = float.MinValue;
             var sumX = 0f;
             var count = 0;
@@ -291,14 +291,14 @@ internal sealed class CarView : MonoBehaviour
                 for (var i = 0; i < mesh.Positions.Length; i += 3)
                 {
                     sumX += mesh.Positions[i];
-                    minY = Mathf.Min(minY, mesh.Positions[i + 1]);
+                    maxY = Mathf.Max(maxY, mesh.Positions[i + 1]);
                     maxZ = Mathf.Max(maxZ, mesh.Positions[i + 2]);
                     count++;
                 }
             }
 
-            // The hinge sits at the average x, lowest y and largest z of the hatch's vertices.
-            var hingeAt = new Vector3(sumX / count, minY, maxZ);
+            // The hinge sits at the average x, highest y and largest z of the hatch's vertices.
+            var hingeAt = new Vector3(sumX / count, maxY, maxZ);
 
             var hinge = new GameObject("MoreCustomisations_Car_HatchHinge");
             hinge.layer = door.gameObject.layer;

@@ -173,6 +173,10 @@ internal sealed class Choices
     private void Merge(IReadOnlyDictionary<ulong, string> entries)
     {
         foreach (var entry in entries) _table[entry.Key] = entry.Value;
+        // The host drops racers that are gone, so players who leave or respawn can't grow the
+        // table past what clients decode.
+        if (NetworkManager.Singleton.IsServer)
+            foreach (var id in new List<ulong>(_table.Keys)) if (OwnerOf(id) == null) _table.Remove(id);
 
         // A failing listener is logged and swallowed so one broken handler can't stop the table
         // from being applied or broadcast.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Player;
 using Xunit;
@@ -74,6 +75,8 @@ public class RaceTests
         Assert.Contains("pieces: Hood (0.8, 0.1, 0.1), Body (0.8, 0.1, 0.1), Hatch (0.8, 0.1, 0.1), WheelFL (0.1, 0.1, 0.1)", car);
         Assert.Contains("stock shown: Boost\n", car);
         Assert.Contains("hatch lift: 22 degrees", car);
+        // The lid hangs from the hinge at the hatch's top edge (y 1), not its lowest.
+        Assert.Equal(-1f, Example.Game.RaceCar(Local).GetComponentsInChildren<UnityEngine.Transform>(true).First(t => t.name == "MoreCustomisations_Car_HatchLid").localPosition.y);
         Run("hat");
         Assert.Contains("stock shown: Boost\n", Shown("Race car of Racer 1"));
         Run("pick 1", "door 0");

@@ -48,6 +48,20 @@ public class SyncTests
         Send(from, to, bytes.Length, bytes);
     }
 
+    // The last horn table the client decoded; null until one arrives, or when it doesn't decode.
+    private static Func<Dictionary<ulong, string>> Watch(NetworkManager client)
+    {
+        Dictionary<ulong, string> seen = null;
+        client.CustomMessagingManager.RegisterNamedMessageHandler(HornMessage, (sender, reader) =>
+        {
+            reader.ReadValueSafe(out int length);
+            var bytes = new byte[length];
+            reader.ReadBytesSafe(ref bytes, length);
+            seen = ChoiceTable.Decode(bytes);
+        });
+        return () => seen;
+    }
+
     private static void Leave(params NetworkManager[] machines)
     {
         foreach (var machine in machines)
@@ -66,24 +80,43 @@ public class SyncTests
         var b = Join(Machine("B"), Port);
         try
         {
-            Dictionary<ulong, string> seen = null;
-            b.CustomMessagingManager.RegisterNamedMessageHandler(HornMessage, (sender, reader) =>
-            {
-                reader.ReadValueSafe(out int length);
-                var bytes = new byte[length];
-                reader.ReadBytesSafe(ref bytes, length);
-                seen = ChoiceTable.Decode(bytes);
-            });
+            var seen = Watch(b);
             var racer = RacerOf(a);
             Send(a, NetworkManager.ServerClientId, new Dictionary<ulong, string> { [racer] = "Toot" });
-            Until(() => seen != null && seen.ContainsKey(racer));
+            Until(() => seen() != null && seen().ContainsKey(racer));
             Assert.Equal("Toot", HornChoices.Get(Racer(NetworkManager.Singleton, racer)));
-            Assert.Equal("Beep", seen[Local.NetworkObjectId]);
+            Assert.Equal("Beep", seen()[Local.NetworkObjectId]);
             Assert.Contains($"♪ Racer {racer} horn: Toot (volume 1, pitch 1)", Run("race", "honk 2"));
         }
         finally
         {
             Leave(a, b);
+            HornChoices.SetLocal(Local, "Stock");
+        }
+    }
+
+    [Fact]
+    public void RacersThatLeftAreDroppedSoTheTableStillDecodesAfterManyComeAndGo()
+    {
+        for (var i = 0; i <= ChoiceTable.MaxEntries; i++)
+        {
+            var gone = Join(Machine("Gone"), Port);
+            var racer = RacerOf(gone);
+            Send(gone, NetworkManager.ServerClientId, new Dictionary<ulong, string> { [racer] = "Toot" });
+            Until(() => HornChoices.Get(Racer(NetworkManager.Singleton, racer)) == "Toot");
+            Leave(gone);
+        }
+        var b = Join(Machine("B"), Port);
+        try
+        {
+            var seen = Watch(b);
+            HornChoices.SetLocal(Local, "Beep");
+            Until(() => seen() != null);
+            Assert.Equal("Beep", seen()[Local.NetworkObjectId]);
+        }
+        finally
+        {
+            Leave(b);
             HornChoices.SetLocal(Local, "Stock");
         }
     }
