@@ -46,7 +46,7 @@ internal sealed class Choices
 
     // The choice the table holds for a racer; the default when there is none.
     public string Get(PlayerData player) =>
-        player != null && _table.TryGetValue(player.NetworkObjectId, out var colorName) ? colorName : _default;
+        player != null && _table.TryGetValue(player.NetworkObjectId, out var choice) ? choice : _default;
 
     // This machine's configured choice for one of its local racers.
     public string Saved(PlayerData player)
@@ -127,7 +127,7 @@ internal sealed class Choices
             // A message shorter than it claims throws OverflowException, and so does a length out of range.
             reader.ReadValueSafe(out int length);
             // Caps the allocation at 16384 bytes, so a bad length can't request a huge array.
-            if (length < 0 || length > 16384) throw new OverflowException("length " + length);
+            if (length < 0 || length > ChoiceTable.MaxBytes) throw new OverflowException("length " + length);
 
             var bytes = new byte[length];
             reader.ReadBytesSafe(ref bytes, length);
