@@ -14,7 +14,7 @@ internal static class HornChoices
     /// <summary>
     /// Resolved turns a saved "Random" into this round's roll.
     /// </summary>
-    public static readonly Choices Choices = new("Horn", "Horns", "Stock", Resolved);
+    public static readonly Choices Choices = new("Horn", "Horns", Horns.Stock, Resolved);
 
     /// <summary>
     /// Keyed by local index, so a roll survives the player object being replaced but is shared by
@@ -35,13 +35,13 @@ internal static class HornChoices
     public static void SetLocal(Player.PlayerData player, string horn)
     {
         // Rolls before saving so the announced choice already resolves to a real horn.
-        if (horn == "Random") Reroll(player);
+        if (horn == Horns.Random) Reroll(player);
         Choices.SetLocal(player, horn);
     }
 
     private static string Resolved(Player.PlayerData player, string saved)
     {
-        if (saved != "Random") return saved;
+        if (saved != Horns.Random) return saved;
 
         var index = player.LocalIndex;
         if (!Rolls.ContainsKey(index)) Reroll(player);
@@ -53,7 +53,7 @@ internal static class HornChoices
         var index = player.LocalIndex;
         Rolls.TryGetValue(index, out var previous);
         // With no custom horns PickRandom gives null, and Random falls back to Stock.
-        Rolls[index] = ChoiceTable.PickRandom(Horns.Customs, previous, Rng) ?? "Stock";
+        Rolls[index] = ChoiceTable.PickRandom(Horns.Customs, previous, Rng) ?? Horns.Stock;
     }
 
     private static void OnStateChange(GameManager.GameState state)
@@ -62,7 +62,7 @@ internal static class HornChoices
         // Copies the list because announcing may change the local players while looping.
         foreach (var player in new List<Player.PlayerData>(Choices.LocalPlayers))
         {
-            if (player == null || Choices.Saved(player) != "Random") continue;
+            if (player == null || Choices.Saved(player) != Horns.Random) continue;
             Reroll(player);
             Choices.Announce(player);
         }
