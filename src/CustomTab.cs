@@ -91,13 +91,13 @@ internal sealed class CustomTab
     {
         // Only local players get the extra tabs.
         if (playerData == null || playerData.type != Player.PlayerData.PlayerType.Local) return;
-        if (!States.TryGetValue(__instance, out var rig)) States[__instance] = rig = new List<State>();
+        if (!States.TryGetValue(__instance, out var states)) States[__instance] = states = new List<State>();
 
         foreach (var tab in All)
         {
             // A selector may be initialised again; reuse its built tabs and just rebind the
             // player, so tabs aren't appended twice.
-            var state = rig.FirstOrDefault(s => s.Tab == tab && s.Grid != null);
+            var state = states.FirstOrDefault(s => s.Tab == tab && s.Grid != null);
             if (state != null)
             {
                 state.Player = playerData;
@@ -106,7 +106,7 @@ internal sealed class CustomTab
 
             try
             {
-                rig.Add(tab.Build(__instance, playerData));
+                states.Add(tab.Build(__instance, playerData));
             }
             catch (Exception e)
             {
